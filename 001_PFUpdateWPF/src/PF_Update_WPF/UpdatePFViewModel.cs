@@ -526,7 +526,7 @@ namespace PF_Update_WPF
                         case PF_Update.PfType.PF1:
                         case PF_Update.PfType.PF2:
                             break;
-                        case PF_Update.PfType.PF12plus:
+                        case PF_Update.PfType.PF12Plus:
                             if (_ServerFilePathes.ContainsKey("PF12+"))
                             {
                                 if (!_UpdateFileName.EndsWith("/", StringComparison.InvariantCulture)) _UpdateFileName += "/";

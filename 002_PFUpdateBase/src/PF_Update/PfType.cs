@@ -8,6 +8,8 @@ namespace PF_Update
         nF,
         nD,
         PF3,
-        PF12Plus
+        PF12Plus,
+        PF1,
+        PF2
     }
 }
