@@ -889,9 +889,9 @@ namespace PF3_Update
             List<byte> ar = new List<byte>();
 
             ar.Add(STX);
-            // Reads 13 (0x0D) bytes starting at 0x30001. They are stored in _MemConfig under their
+            // Reads 13 (0x0D) bytes starting at 0x300001. They are stored in _MemConfig under their
             // addresses.
-            byte[] add = BitConverter.GetBytes(0x30001);
+            byte[] add = BitConverter.GetBytes(0x300001);
             ar.Add(0x01);
             crc.addValue(0x01);
 
