@@ -35,7 +35,7 @@ namespace PF_Update_WPF
 
         public bool CanExecute(object parameter)
         {
-            if (String.IsNullOrEmpty(_VM.Updater.BlVersion)) return true;
+            if (!String.IsNullOrEmpty(_VM.Updater.BlVersion)) return true;
             else return false;
         }
 
