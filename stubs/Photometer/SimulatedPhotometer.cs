@@ -174,7 +174,7 @@ namespace Photometer
                     break;
                 case 5:
                     for (int i = 0; i < count; i++)
-                        reply.Add(Eeprom[(p[1] + (p[2] << 8) + i) % Eeprom.Length]);
+                        reply.Add(Eeprom[(address + i) % Eeprom.Length]);
                     break;
                 case 8:
                     inBootloader = false;
