@@ -389,8 +389,9 @@ namespace PF3_Update
 /// <param name="e"></param>
         private void _com_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            // Bytes arriving while no command is current are read and dropped.
-            while (_com.IsOpen && _com.BytesToRead > 0)
+            // Bytes are read only while a command is current: before that, the sync loop in
+            // initProgrammUpdate is the only reader of the port.
+            while (_cmd != null && _com.IsOpen && _com.BytesToRead > 0)
             {
                 try
                 {
