@@ -18,7 +18,7 @@ namespace Photometer
         const byte ETX = 0x04;
         const byte DLE = 0x05;
         const int BlockLength = 128;
-        public const int BootloaderStart = 0x1F000; // sent as 00 F0 01 in the bootloader info
+        public const int BootloaderStart = 0x1F000;
 
         public readonly byte[] Flash = new byte[0x20000];
         public readonly byte[] Config = new byte[16];
@@ -34,6 +34,7 @@ namespace Photometer
         bool inBootloader;
         bool inFrame;
         bool escaped;
+        readonly Crc16Ccitt crc = new Crc16Ccitt(InitialCrcValue.Zeros);
         readonly List<byte> frame = new List<byte>();
         readonly StringBuilder line = new StringBuilder();
 
@@ -141,8 +142,8 @@ namespace Photometer
             if (f.Length < 3)
                 return;
             int length = f.Length - 2;
-            byte[] crc = new Crc16Ccitt(InitialCrcValue.Zeros).ComputeChecksumBytes(f, 0, length);
-            if (crc[0] != f[length] || crc[1] != f[length + 1])
+            byte[] sum = crc.ComputeChecksumBytes(f, 0, length);
+            if (sum[0] != f[length] || sum[1] != f[length + 1])
                 return;
             byte[] p = new byte[length];
             Array.Copy(f, p, length);
@@ -153,7 +154,7 @@ namespace Photometer
             {
                 case 0:
                     reply.AddRange(new byte[] { 0x00, 0x10, 1, 5, 0, 4 });
-                    reply.AddRange(new byte[] { 0x00, 0xF0, 0x01 });
+                    reply.AddRange(new[] { (byte)(BootloaderStart & 0xFF), (byte)((BootloaderStart >> 8) & 0xFF), (byte)(BootloaderStart >> 16) });
                     break;
                 case 1:
                     for (int i = 0; i < count; i++)
@@ -161,7 +162,7 @@ namespace Photometer
                     break;
                 case 2:
                     for (int i = 0; i < count; i++)
-                        reply.AddRange(new Crc16Ccitt(InitialCrcValue.Zeros).ComputeChecksumBytes(Flash, address + i * BlockLength, BlockLength));
+                        reply.AddRange(crc.ComputeChecksumBytes(Flash, address + i * BlockLength, BlockLength));
                     break;
                 case 3:
                     for (int i = 0; i < p[5] * BlockLength; i++)
@@ -198,7 +199,7 @@ namespace Photometer
 
         void SendFrame(List<byte> payload)
         {
-            payload.AddRange(new Crc16Ccitt(InitialCrcValue.Zeros).ComputeChecksumBytes(payload.ToArray()));
+            payload.AddRange(crc.ComputeChecksumBytes(payload.ToArray()));
             List<byte> output = new List<byte> { STX };
             foreach (byte b in payload)
             {
