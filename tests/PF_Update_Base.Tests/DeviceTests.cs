@@ -95,6 +95,9 @@ namespace PF_Update_Base.Tests
                 bool run = false;
                 updater.evProgress += (s, e) => progress = Math.Max(progress, e.pos);
                 updater.evSendRun += (s, e) => run = true;
+                // nothing loaded yet: the erased flash and the empty image match, so nothing is written
+                updater.WriteCompleteFlash();
+                Assert.False(updater.IsBusy);
                 Assert.True(updater.OpenHexFile(Path.Combine(AppContext.BaseDirectory, "pf3.hex")));
                 int[] fileVersion = { updater.SwMajorFile, updater.SwMinorFile, updater.SwBuildFile };
                 var file = new Dictionary<int, byte>(updater.MemFile);

@@ -823,6 +823,8 @@ namespace PF3_Update
             }
             else
             {
+                // No block differs, so no RUN is queued to clear IsBusy.
+                IsBusy = false;
             }
         }
 /// <summary>
