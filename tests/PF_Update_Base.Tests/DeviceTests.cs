@@ -148,6 +148,21 @@ namespace PF_Update_Base.Tests
                     Assert.Equal(device.Eeprom[i], updater.MemEEprom[i]);
                 for (int i = 1; i <= 13; i++)
                     Assert.Equal(device.Config[i], updater.MemConfig[0x300000 + i]);
+
+                // reads queued one at a time while the replies to the earlier ones come in, with a
+                // progress handler as slow as a window's: each reply is stored at its own address
+                for (int i = 0; i < 0x200; i++)
+                    device.Flash[i] = (byte)(i / 8);
+                parts = CountParts(updater);
+                updater.evProgress += (s, e) => Thread.Sleep(5);
+                for (int a = 0; a < 0x200; a += 8)
+                {
+                    updater.ReadFlashAddress(a, 8, true);
+                    Thread.Sleep(5);
+                }
+                Assert.True(parts(64));
+                for (int i = 0; i < 0x200; i++)
+                    Assert.Equal(device.Flash[i], updater.MemFlash[i]);
             }
         }
 

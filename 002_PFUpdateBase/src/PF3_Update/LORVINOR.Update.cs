@@ -245,7 +245,7 @@ namespace PF3_Update
             // and resizes _MemFlash, and WriteCompleteFlash and ProcHexFile depend on both.
             cmd = new cBlCommand(CommandType.GetBootloaderInfo);
             cmd.CmdArr = cmdGetBootLoaderInfo;
-            _CommandQueue.Enqueue(cmd);
+            lock (_CommandQueue) _CommandQueue.Enqueue(cmd);
             SendNextCommand();
             
             return true;
@@ -603,7 +603,7 @@ namespace PF3_Update
             cmd.CmdArr = ar.ToArray();
             // With start == false the command only waits in the queue until something calls
             // SendNextCommand.
-            _CommandQueue.Enqueue(cmd);
+            lock (_CommandQueue) _CommandQueue.Enqueue(cmd);
             if (start)
                 SendNextCommand();
         }
@@ -647,7 +647,7 @@ namespace PF3_Update
             ar.Add(ETX);
             cBlCommand cmd = new cBlCommand(CommandType.ReadFlashCRC);
             cmd.CmdArr = ar.ToArray();
-            _CommandQueue.Enqueue(cmd);
+            lock (_CommandQueue) _CommandQueue.Enqueue(cmd);
             SendNextCommand();
         }
         /// <summary>
@@ -693,7 +693,7 @@ namespace PF3_Update
             ar.Add(ETX);
             cBlCommand cmd = new cBlCommand(CommandType.EraseFlashMemory);
             cmd.CmdArr = ar.ToArray();
-            _CommandQueue.Enqueue(cmd);
+            lock (_CommandQueue) _CommandQueue.Enqueue(cmd);
             if (start)
                 SendNextCommand();
         }
@@ -767,7 +767,7 @@ namespace PF3_Update
                     sb.Append(b.ToString("x2",CultureInfo.InvariantCulture)+" ");
             
             cmd.CmdArr = ar.ToArray();
-            _CommandQueue.Enqueue(cmd);
+            lock (_CommandQueue) _CommandQueue.Enqueue(cmd);
             if (start)
                 SendNextCommand();
         }
@@ -817,7 +817,7 @@ namespace PF3_Update
           
                 cBlCommand cmdR = new cBlCommand(CommandType.RUN);
                 cmdR.CmdArr = cmdrun;
-                _CommandQueue.Enqueue(cmdR);
+                lock (_CommandQueue) _CommandQueue.Enqueue(cmdR);
                 _MaxProgress = _CommandQueue.Count;
                 SendNextCommand();
             }
@@ -880,7 +880,7 @@ namespace PF3_Update
             ar.Add(ETX);
             cBlCommand cmd = new cBlCommand(CommandType.ReadEEpromMemory);
             cmd.CmdArr = ar.ToArray();
-            _CommandQueue.Enqueue(cmd);
+            lock (_CommandQueue) _CommandQueue.Enqueue(cmd);
             SendNextCommand();
         }
 /// <summary>
@@ -926,7 +926,7 @@ namespace PF3_Update
             ar.Add(ETX);
             cBlCommand cmd = new cBlCommand(CommandType.ReadConfigMemory);
             cmd.CmdArr = ar.ToArray();
-            _CommandQueue.Enqueue(cmd);
+            lock (_CommandQueue) _CommandQueue.Enqueue(cmd);
             SendNextCommand();
         }
 /// <summary>
@@ -972,7 +972,7 @@ namespace PF3_Update
             ar.Add(ETX);
             cBlCommand cmd = new cBlCommand(CommandType.ReadConfigMemory);
             cmd.CmdArr = ar.ToArray();
-            _CommandQueue.Enqueue(cmd);
+            lock (_CommandQueue) _CommandQueue.Enqueue(cmd);
             SendNextCommand();
         }
 /// <summary>
@@ -1155,11 +1155,11 @@ namespace PF3_Update
             byte[] cmdrun = { STX, 0x08, cmdRun[0], cmdRun[1], ETX };
             cBlCommand cmd = new cBlCommand(CommandType.RUN);
             cmd.CmdArr = cmdrun;
-            _CommandQueue.Enqueue(cmd);
+            lock (_CommandQueue) _CommandQueue.Enqueue(cmd);
             // RUN goes out only if no other command is outstanding. Otherwise the Clear below
             // drops it together with the rest of the queue.
             SendNextCommand();
-            _CommandQueue.Clear();
+            lock (_CommandQueue) _CommandQueue.Clear();
             _cmd = null;
             _com.Close();
             if (evPortClosed != null)
@@ -1170,16 +1170,21 @@ namespace PF3_Update
         /// </summary>
         public void SendNextCommand()
         {
-            
+            cBlCommand next = null;
             // Nothing is sent while the current command still waits for its reply. This is what
-            // keeps a single command in flight.
-            if ((_cmd == null || _cmd.IsComplete) && (_CommandQueue.Count>0))
+            // keeps a single command in flight. The caller's thread and the serial receive thread
+            // both get here, so the check and the dequeue are one step under the queue's lock.
+            lock (_CommandQueue)
             {
-                // Progress is reported before dequeuing. For example, with _MaxProgress = 10 the
-                // first send reports 0.1 and the last reports 1.0.
+                if ((_cmd == null || _cmd.IsComplete) && (_CommandQueue.Count>0))
+                    _cmd = next = _CommandQueue.Dequeue();
+            }
+            if (next != null)
+            {
+                // Progress counts the command just dequeued. For example, with _MaxProgress = 10
+                // the first send reports 0.1 and the last reports 1.0.
                 if(evProgress != null)
-					evProgress(this, new ProgressEventArgs() { pos = (double)(_MaxProgress-_CommandQueue.Count+1) / (double)_MaxProgress, max = 1});
-                _cmd = _CommandQueue.Dequeue();
+					evProgress(this, new ProgressEventArgs() { pos = (double)(_MaxProgress-_CommandQueue.Count) / (double)_MaxProgress, max = 1});
                 _cmd.evCommandReady += _cmd_evCommandReady;
                 if (evLastCommand != null)
                     evLastCommand(this,new LastCommandEventArgs{lastCommand=_cmd.ToString(), No=_commandCnt - _CommandQueue.Count});
