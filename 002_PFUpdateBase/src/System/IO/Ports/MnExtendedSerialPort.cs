@@ -32,11 +32,13 @@ namespace System.IO.Ports
                 // With no % or _ in the pattern, LIKE acts as an equality test.
                 ManagementObjectCollection moReturn = GetManagementObjectCollection("Win32_PnPEntity", "ClassGuid", "{4D36E978-E325-11CE-BFC1-08002BE10318}");
                 string[] names = SerialPort.GetPortNames(); // Get serial port names
+                using (moReturn)
                 foreach (ManagementObject mo in moReturn)
                 {
                     // An entity with no Name value throws here, and the exception reaches the
                     // caller through the rethrow.
-                    string portName = mo["Name"].ToString();
+                    string portName;
+                    using (mo) portName = mo["Name"].ToString();
                     foreach (string portDevice in names)
                     {
                         // Matching the bracketed suffix keeps COM1 from matching a device named
@@ -100,9 +102,11 @@ namespace System.IO.Ports
             {
                 ManagementObjectCollection moReturn = GetManagementObjectCollection("Win32_PnPEntity", "ClassGuid", "{4D36E978-E325-11CE-BFC1-08002BE10318}");
                 string[] names = SerialPort.GetPortNames(); // Get serial port names
+                using (moReturn)
                 foreach (ManagementObject mo in moReturn)
                 {
-                    string portName = mo["Name"].ToString();
+                    string portName;
+                    using (mo) portName = mo["Name"].ToString();
                     foreach (string portDevice in names)
                     {
                         if (portName.EndsWith(string.Format(CultureInfo.InvariantCulture, "({0})", portDevice), StringComparison.InvariantCulture))
