@@ -20,7 +20,7 @@ namespace PF_Update_WPF
         {
             if(e.PropertyName == "PfFound" || e.PropertyName == "BlVersion")
             {
-                System.Windows.Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() => CanExecuteChanged(this, new EventArgs())));                
+                if (CanExecuteChanged != null) System.Windows.Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() => CanExecuteChanged(this, new EventArgs())));                
             }            
         }
 
@@ -28,7 +28,7 @@ namespace PF_Update_WPF
         {
             if (e.PropertyName == "DeviceSoftwareversion" || e.PropertyName == "LoadedSoftwareVersion")
             {
-                System.Windows.Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() => CanExecuteChanged(this, new EventArgs())));
+                if (CanExecuteChanged != null) System.Windows.Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() => CanExecuteChanged(this, new EventArgs())));
             }
         }
 
