@@ -144,7 +144,7 @@ namespace PF_Update_WPF
             }
             catch (Exception ex)
             {
-                string msg = ex.Message;
+                MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -541,6 +541,8 @@ namespace PF_Update_WPF
                             }
                             break;
                     }
+                    // No entry for this device type: the bare server address is no firmware file.
+                    if (_UpdateFileName == _config.AppSettings.Settings["UpdateAddress"].Value) _UpdateFileName = "";
                     if (String.IsNullOrEmpty(_UpdateFileName))
                     {
                         NoServerMessage();
