@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using System.IO.Ports;
 using System.IO;
@@ -399,9 +398,8 @@ namespace PF3_Update
                     if(_cmd != null )
                         _cmd.AddByte((byte)_ReadByte);
                 }
-                catch(Exception err)
+                catch(Exception)
                 {
-                    var s = err.Message;
                 }
             }
         }
@@ -490,9 +488,8 @@ namespace PF3_Update
                     add++;
                 }
             }
-            catch (Exception err)
+            catch (Exception)
             {
-                string s = err.Message;
             }
         }
         /// <summary>
@@ -511,9 +508,8 @@ namespace PF3_Update
                     _MemEEprom[j - 1] = frame[j];
                 }
             }
-            catch (Exception err)
+            catch (Exception)
             {
-                string s = err.Message;
             }
         }
         /// <summary>
@@ -711,7 +707,7 @@ namespace PF3_Update
             byte[] add = BitConverter.GetBytes(StartAdd);
             // The command code 4 equals ETX, so it goes out escaped as DLE, 4. The CRC gets the
             // unescaped 4.
-            ar.Add(5);
+            ar.Add(DLE);
             ar.Add(4);
             crc.addValue(4);
             
@@ -761,11 +757,6 @@ namespace PF3_Update
             }
             ar.Add(ETX);
             cBlCommand cmd = new cBlCommand(CommandType.WriteFlashMemory);
-            StringBuilder sb = new StringBuilder();
-            sb.AppendLine("StartAdd:"+StartAdd.ToString("x6",CultureInfo.InvariantCulture)+"  Blocks: "+ BlocksL.ToString(CultureInfo.InvariantCulture)+" --> ");
-                foreach(byte b in ar)
-                    sb.Append(b.ToString("x2",CultureInfo.InvariantCulture)+" ");
-            
             cmd.CmdArr = ar.ToArray();
             lock (_CommandQueue) _CommandQueue.Enqueue(cmd);
             if (start)
@@ -812,8 +803,8 @@ namespace PF3_Update
                 // been written.
                 CRC16.Crc16Ccitt crc = new CRC16.Crc16Ccitt(CRC16.InitialCrcValue.Zeros);
                 byte[] inp = {0x08};
-                byte[] cmdRun = crc.ComputeChecksumBytes(inp);
-                byte[] cmdrun = { STX, 0x08, cmdRun[0], cmdRun[1], ETX };
+                byte[] runCrc = crc.ComputeChecksumBytes(inp);
+                byte[] cmdrun = { STX, 0x08, runCrc[0], runCrc[1], ETX };
           
                 cBlCommand cmdR = new cBlCommand(CommandType.RUN);
                 cmdR.CmdArr = cmdrun;
@@ -847,7 +838,7 @@ namespace PF3_Update
             byte[] add = BitConverter.GetBytes(StartAdd);
             // The command code 5 equals DLE, so it goes out escaped as DLE, 5. The CRC gets the
             // unescaped 5.
-            ar.Add(0x05);
+            ar.Add(DLE);
             ar.Add(0x05);
             crc.addValue(0x05);
             // Only two address bytes are sent, followed by two zero bytes.
@@ -1003,7 +994,6 @@ namespace PF3_Update
             string[] words = null; 
             if (Txt != null)
                 words = Txt.Split(delimiterChars, StringSplitOptions.RemoveEmptyEntries);
-			int confAdress = 0;
 			_MemFile.Clear();
             if (words != null)
                 foreach (string s in words)
@@ -1045,7 +1035,6 @@ namespace PF3_Update
                                 else
                                 {
                                     _MemFile[Add + j] = buffer[j];
-									confAdress++;
                                 }
                             }
                         }
@@ -1073,10 +1062,6 @@ namespace PF3_Update
             }
             // The file must contain bytes 0x100..0x109, or these lookups throw. Each value is a
             // 16-bit little-endian word.
-            byte[] newBlLocL = new byte[] { _MemFile[0x100], _MemFile[0x101] };
-            byte[] newBlLocM = new byte[] { _MemFile[0x102], _MemFile[0x103] };
-            byte[] newBlLocH = new byte[] { _MemFile[0x104], _MemFile[0x105] };
-            byte[] newBlLocU = new byte[] { _MemFile[0x106], _MemFile[0x107] };
             IsTest = (_MemFile[0x108] + (_MemFile[0x109] << 8));
             SwMajorFile = _MemFile[0x100] + (_MemFile[0x101] << 8);
             SwMinorFile = _MemFile[0x102] + (_MemFile[0x103] << 8);
@@ -1151,8 +1136,8 @@ namespace PF3_Update
 
             CRC16.Crc16Ccitt crc = new CRC16.Crc16Ccitt(CRC16.InitialCrcValue.Zeros);
             byte[] inp = { 0x08 };
-            byte[] cmdRun = crc.ComputeChecksumBytes(inp);
-            byte[] cmdrun = { STX, 0x08, cmdRun[0], cmdRun[1], ETX };
+            byte[] runCrc = crc.ComputeChecksumBytes(inp);
+            byte[] cmdrun = { STX, 0x08, runCrc[0], runCrc[1], ETX };
             cBlCommand cmd = new cBlCommand(CommandType.RUN);
             cmd.CmdArr = cmdrun;
             lock (_CommandQueue) _CommandQueue.Enqueue(cmd);
@@ -1184,7 +1169,7 @@ namespace PF3_Update
                 // Progress counts the command just dequeued. For example, with _MaxProgress = 10
                 // the first send reports 0.1 and the last reports 1.0.
                 if(evProgress != null)
-					evProgress(this, new ProgressEventArgs() { pos = (double)(_MaxProgress-_CommandQueue.Count) / (double)_MaxProgress, max = 1});
+					evProgress(this, new ProgressEventArgs() { pos = (double)(_MaxProgress-_CommandQueue.Count) / _MaxProgress, max = 1});
                 _cmd.evCommandReady += _cmd_evCommandReady;
                 if (evLastCommand != null)
                     evLastCommand(this,new LastCommandEventArgs{lastCommand=_cmd.ToString(), No=_commandCnt - _CommandQueue.Count});
