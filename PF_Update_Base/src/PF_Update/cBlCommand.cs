@@ -16,9 +16,9 @@ namespace PF_Update
         /// An unescaped STX starts a frame and an unescaped ETX ends it. DLE makes the byte after
         /// it literal.
         /// </summary>
-        const byte STX = (byte)15;
-        const byte ETX = (byte)4;
-        const byte DLE = (byte)5;
+        const byte STX = 15;
+        const byte ETX = 4;
+        const byte DLE = 5;
         int _indx = 0;
         bool _isComplete = false;
         byte _LastByte = 0x00;
@@ -96,9 +96,8 @@ namespace PF_Update
                 else
                     _LastByte = inByte;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string msg = ex.Message;
             }
         }
 
@@ -149,8 +148,8 @@ namespace PF_Update
             try
             {
                 List<byte> outBuffer = new List<byte>();
-                byte lastByte = (byte)0x00;
-                byte actByte = (byte)0x00;
+                byte lastByte = 0x00;
+                byte actByte = 0x00;
                 if (inBuffer != null)
                 {
                     for (int i = 0; i < length; i++)
@@ -161,7 +160,7 @@ namespace PF_Update
                         {
                             outBuffer.Add(inBuffer[i]);
                             // Clearing lastByte keeps an escaped DLE from escaping the next byte.
-                            lastByte = (byte)0x00;
+                            lastByte = 0x00;
                         }
                         else
                         {
@@ -171,9 +170,8 @@ namespace PF_Update
                 }
                 return outBuffer.ToArray();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string msg = ex.Message;
                 return null;
             }
         }
