@@ -24,8 +24,6 @@ namespace System.IO.Ports
             // Only entities that end in "(name)" for a name from GetPortNames are kept, so each
             // result is a port the system currently reports.
             Dictionary<string, string> filteredPorts = new Dictionary<string, string>();
-            List<string> Lst_COM = new List<string>();
-            List<string> excludedPorts = new List<string>();
             try
             {
                 // Only Plug and Play entities whose ClassGuid matches this value are returned.
@@ -60,7 +58,6 @@ namespace System.IO.Ports
                                     if (portName.Contains(etext.Trim()))
                                     {
                                         include = false;
-                                        excludedPorts.Add(portName);
                                         break;
                                     }
                                 }
@@ -96,8 +93,6 @@ namespace System.IO.Ports
         public static Dictionary<string, string> GetSelectedComPortsDict(List<string> exclusionTexts)
         {
             Dictionary<string, string> filteredPorts = new Dictionary<string, string>();
-            List<string> Lst_COM = new List<string>();
-            List<string> excludedPorts = new List<string>();
             try
             {
                 ManagementObjectCollection moReturn = GetManagementObjectCollection("Win32_PnPEntity", "ClassGuid", "{4D36E978-E325-11CE-BFC1-08002BE10318}");
@@ -124,7 +119,6 @@ namespace System.IO.Ports
                                     if (portName.Contains(etext.Trim()))
                                     {
                                         include = false;
-                                        excludedPorts.Add(portName);
                                         break;
                                     }
                                 }
