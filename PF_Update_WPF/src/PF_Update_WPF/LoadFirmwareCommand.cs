@@ -30,9 +30,8 @@ namespace PF_Update_WPF
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string msg = ex.Message;
             }
         }
 

@@ -511,7 +511,7 @@ namespace PF_Update_WPF
                 if (e.Result != null)
                 {
                     _ServerFilePathes.Clear();
-                    string[] lines = e.Result.Split(new char[] { (char)13, (char)10 }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] lines = e.Result.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                     foreach (string line in lines)
                     {
                         string[] pair = line.Split(new char[] { ';' });
@@ -555,9 +555,8 @@ namespace PF_Update_WPF
                     if (!String.IsNullOrEmpty(_UpdateFileName)) Updater.initProgrammUpdate();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                String msg = ex.Message;
                 NoServerMessage();
                 if (!String.IsNullOrEmpty(_UpdateFileName)) Updater.initProgrammUpdate();
             }            
